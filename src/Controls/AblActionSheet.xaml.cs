@@ -16,7 +16,7 @@ public sealed partial class AblActionSheet : UserControl
         InitializeComponent();
     }
     public readonly record struct Item(string Id, string Label, bool Destructive = false);
-    public static Task<string?> ShowAsync(XamlRoot root, string header, IEnumerable<Item> items)
+    public static Task<string?> ShowAsync(XamlRoot root, string header, params IEnumerable<Item> items)
     {
         AblActionSheet sheet = new();
         sheet.Rows.Children.Add(new TextBlock

@@ -386,7 +386,7 @@ public sealed partial class ModelsView : UserControl
         string action = await AblActionSheet.ShowAsync(XamlRoot, model.DisplayName,
             new AblActionSheet.Item("rename", "RENAME"),
             new AblActionSheet.Item("edit", "EDIT"),
-            new AblActionSheet.Item("delete", "DELETE", danger: true));
+            new AblActionSheet.Item("delete", "DELETE", Destructive: true));
         switch (action)
         {
             case "rename": await RenameAsync(model); break;
@@ -414,7 +414,7 @@ public sealed partial class ModelsView : UserControl
                       " models folder only. Your original .gguf file (in Downloads or wherever you" +
                       " got it) is NOT touched.";
 
-        if (!await AblConfirmDialog.ShowAsync(XamlRoot, "Remove model?", body, "REMOVE", "CANCEL", danger: true))
+        if (!await AblConfirmDialog.ShowAsync(XamlRoot, "Remove model?", body, "REMOVE", "CANCEL", destructive: true))
             return;
 
         // The model is removed before Refresh, so the rescan no longer lists it.

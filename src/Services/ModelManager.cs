@@ -9,16 +9,6 @@ using TorraRen.Models;
 
 namespace TorraRen.Services;
 
-/// <summary>Copy progress report.</summary>
-public readonly record struct CopyProgress(long BytesCopied, long TotalBytes, double SpeedMBps)
-{
-    /// <summary>
-    /// Zero or unknown total reports 0 instead of dividing by zero, so an empty source file shows
-    /// no progress rather than NaN.
-    /// </summary>
-    public double Fraction => TotalBytes > 0 ? (double)BytesCopied / TotalBytes : 0;
-}
-
 /// <summary>
 /// The set of available GGUF models — every real .gguf file in the Models folder.
 /// Each model's parameters come from the GGUF header + quant in its filename, never a
