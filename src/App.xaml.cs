@@ -56,6 +56,13 @@ public partial class App : Application
     private static void Main(string[] args)
     {
         WinRT.ComWrappersSupport.InitializeComWrappers();
+        // An unpackaged app registers for notification clicks before reading its activation.
+        try
+        {
+            AppNotificationManager.Default.NotificationInvoked += (_, _) => ShowMainWindow();
+            AppNotificationManager.Default.Register();
+        }
+        catch { /* toasts are optional */ }
         var activation = AppInstance.GetCurrent().GetActivatedEventArgs();
         var main = AppInstance.FindOrRegisterForKey("main");
         if (!main.IsCurrent)
@@ -75,22 +82,21 @@ public partial class App : Application
         });
     }
 
-    protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
+    protected override async void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
     {
         Db.Initialize();
         Models.Load();
         Models.ScanFolder();
         RegisterActivations();
-        try { AppNotificationManager.Default.Register(); } catch { /* toasts are optional */ }
+        // Before the window: SettingsView reads the bridge's status once, when it is made.
+        Bridge = new RigBridgeService();
+        await Bridge.StartAsync();
 
         _window = new MainWindow();
         Hwnd = WindowNative.GetWindowHandle(_window);
         // A close that MainWindow let through (explicit quit, or no tray) ends the app.
         _window.Closed += (_, _) => { _window = null; QuitApp(); };
         Tray = CreateTray();
-
-        Bridge = new RigBridgeService();
-        _ = Bridge.StartAsync();
 
         _watcher = new ModelFolderWatcher(AppPaths.ModelsDir);
         _watcher.Changed += () => OnUi(w => { if (Models.ScanFolder()) w.OnModelsFolderChanged(); });
@@ -150,7 +156,8 @@ public partial class App : Application
     {
         try
         {
-            var tray = new TrayIconWithContextMenu(DisplayName)
+            // Windows binds a tray icon's id to the exe's path, so the id comes from that path.
+            var tray = new TrayIconWithContextMenu(TrayIcon.CreateUniqueGuidFromString(Environment.ProcessPath ?? DisplayName))
             {
                 Icon = LoadImage(0, IconPath, 1, 16, 16, 0x10), // IMAGE_ICON, LR_LOADFROMFILE
                 ToolTip = DisplayName,
@@ -170,7 +177,8 @@ public partial class App : Application
             {
                 if (e.MouseEvent == MouseEvent.IconLeftDoubleClick) ShowMainWindow();
             };
-            tray.Create();
+            // The base Create runs here, on the UI thread, so a refused icon lands in the catch.
+            ((TrayIcon)tray).Create();
             return tray;
         }
         catch

@@ -537,6 +537,8 @@ public sealed partial class MainWindow : Window
             "Delete chat?", "\"" + chat.Title + "\" and its messages will be permanently deleted.",
             "DELETE", "CANCEL", true)) return;
         App.Db.DeleteChat(chat.Id);
+        // The open chat becomes a new draft with its model, so nothing more is written to it.
+        if (ChatPage.CurrentChatId == chat.Id) ChatPage.StartNewDraft(ChatPage.CurrentModelId);
         Drawer.Refresh();
     }
 

@@ -49,6 +49,7 @@ public sealed partial class ChatView : UserControl
     }
 
     public string? CurrentModelId => _modelId;
+    public long CurrentChatId => _chatId;
 
     private ModelInfo? CurrentModel => App.Models.FindById(_modelId);
 
@@ -104,7 +105,7 @@ public sealed partial class ChatView : UserControl
     // ---- Opening chats ----
 
     /// <summary>An empty, unsaved chat with the given model; nothing is written until the first send.</summary>
-    public void StartNewDraft(string modelId)
+    public void StartNewDraft(string? modelId)
     {
         _cts?.Cancel();
         _chatId = 0;
@@ -182,18 +183,21 @@ public sealed partial class ChatView : UserControl
         var staged = Staged.ToList();
         Staged.Clear();
         Input.Text = "";
-        // Copying can take a while for big files, so it runs off the UI thread.
-        user.Attachments = await Task.Run(() => staged.Select(s => SaveAttachment(user.Id, s)).ToList());
-        Messages.Add(user);
-        _jumpToEnd = true;
 
         // Roundtable: every installed model answers in turn, each seeing the replies before it.
         List<ModelInfo> repliers = RoundtableToggle.IsOn ? [.. App.Models.Models] : [model];
         if (RoundtableToggle.IsOn) App.Db.SetCouncil(chatId, true);
+        // The button is a stop button from here, while the attachments copy too.
         var cts = _cts = new CancellationTokenSource();
         SetStreaming(true);
         try
         {
+            // Copying can take a while for big files, so it runs off the UI thread.
+            user.Attachments = await Task.Run(() => staged.Select(s => SaveAttachment(user.Id, s)).ToList());
+            // Another chat or a new draft opened meanwhile: this message is not in the list shown.
+            if (chatId != _chatId) return;
+            Messages.Add(user);
+            _jumpToEnd = true;
             foreach (var m in repliers)
             {
                 if (cts.IsCancellationRequested) break;
@@ -291,6 +295,8 @@ public sealed partial class ChatView : UserControl
             Messages.Remove(reply);
             return;
         }
+        // The chat was deleted while the reply streamed.
+        if (!App.Db.GetChats().Exists(c => c.Id == chatId)) return;
         reply.Id = App.Db.AddMessage(chatId, "assistant", reply.Content, model.DisplayName,
             reply.Reasoning, reply.ReasoningDurationMs);
         ChatChanged?.Invoke();

@@ -74,7 +74,8 @@ public sealed class ChatEngine : IDisposable
             prompt = Format(messages);
             used = _weights.Tokenize(prompt, true, true, Encoding.UTF8).Length;
         }
-        if (used >= _ctx - 1) yield break;
+        if (used >= _ctx - 1)
+            throw new InvalidOperationException("The message is too long for this model's context window.");
 
         // Default sampling; the executor stops on the model's end-of-generation token. It throws
         // once the window is full, so the reply ends one token short of that.

@@ -49,6 +49,18 @@ public class ChatEngineTests
     }
 
     [Fact]
+    public async Task AMessageLargerThanTheWindowThrows()
+    {
+        using var engine = new ChatEngine();
+        await engine.LoadAsync(AddModel(5));
+        var ex = await Assert.ThrowsAsync<InvalidOperationException>(async () =>
+        {
+            await foreach (var _ in engine.StreamReplyAsync(new List<(string, string)> { ("user", new string('x', 2000)) })) { }
+        });
+        Assert.Contains("too long", ex.Message);
+    }
+
+    [Fact]
     public async Task CancellationEndsTheStreamQuietly()
     {
         using var engine = new ChatEngine();
