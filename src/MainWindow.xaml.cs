@@ -62,11 +62,13 @@ public sealed partial class MainWindow : Window
                     Tag = m.Id, Content = m.DisplayName, UseLayoutRounding = true
                 };
                 pill.Click += ModelPickerRow_Click;
-                // Pills fill column 0 top to bottom, up to four rows, and the rest go into column
-                // 1 from row 0. For example, with 6 models perCol is 4, so models 4 and 5 land in
-                // column 1, rows 0 and 1.
-                Grid.SetColumn(pill, i >= perCol ? 1 : 0);
-                Grid.SetRow(pill, i < perCol ? i : i - perCol);
+                // Pills fill column 0 top to bottom, up to four rows, then the next column from row
+                // 0. For example, with 6 models perCol is 4, so models 4 and 5 land in column 1,
+                // rows 0 and 1; a ninth model starts column 2.
+                if (i / perCol >= ModelPickerList.ColumnDefinitions.Count)
+                    ModelPickerList.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                Grid.SetColumn(pill, i / perCol);
+                Grid.SetRow(pill, i % perCol);
                 ModelPickerList.Children.Add(pill);
             }
         }

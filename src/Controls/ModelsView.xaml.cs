@@ -253,6 +253,13 @@ public sealed partial class ModelsView : UserControl
             if (!await CheckModelFitsAsync(sourcePath))
                 return;
 
+            // One copy at a time: the overlay, its Cancel button and _copyCts serve a single copy.
+            if (_copyCts != null)
+            {
+                await ShowMessageAsync("A model is already being added",
+                    "Wait for the current copy to finish, then add the file again.");
+                return;
+            }
             // This is created before the overlay is shown, so the Cancel button always has a token
             // to cancel.
             _copyCts = new CancellationTokenSource();

@@ -41,6 +41,7 @@ public sealed class MessageRecord : ObservableObject
                 Raise(nameof(LoadingCatVisibility));
                 Raise(nameof(ActionsVisibility));
                 Raise(nameof(BadgeVisibility));
+                Raise(nameof(ContentVisibility));
                 // Each visibility that reads _content is raised here, so a binding updates as
                 // streamed tokens append, without replacing the item in its list.
                 Raise(nameof(DisplayContent));

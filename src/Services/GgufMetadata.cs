@@ -62,7 +62,7 @@ namespace TorraRen.Services
             get
             {
                 // This is computed once from this instance's fields and FileName, then cached. A
-                // copy made with "with" carries the cached value along.
+                // copy made with "with" starts uncached (see the copy constructor below).
                 if (_activeParamsB is null)
                     _activeParamsB = HardwareEstimator.EstimateActiveParamsB(this, FileName);
                 return _activeParamsB.Value;
@@ -74,6 +74,11 @@ namespace TorraRen.Services
         /// Deconstruct or appear in its ToString output.
         /// </summary>
         private double? _activeParamsB;
+
+        /// <summary>Copies every field but the cached estimate, which may not fit the copy.</summary>
+        protected GgufInfo(GgufInfo original) =>
+            (Version, Architecture, NCtxTrain, NEmbd, NLayers, NHead, NHeadKv, RopeDim, ExpertCount,
+             ExpertUsedCount, FileSizeMb, FileName, EmbeddedChatTemplate, FileType) = original;
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ namespace TorraRen.Services
             KvDtype.F32  => 4.0,
             KvDtype.F16  => 2.0,
             KvDtype.Q8_0 => 1.0625, // 34 bytes / 32 elems
-            KvDtype.Q4_0 => 0.5,
+            KvDtype.Q4_0 => 0.5625, // 18 bytes / 32 elems
             _            => 2.0,
         };
 

@@ -154,7 +154,9 @@ public static class MarkdownRenderer
                 int level = h.Groups[1].Value.Length;
                 double size = level switch { 1 => 22, 2 => 19, _ => 17 };
                 var p = new Paragraph { Margin = new Thickness(0, level == 1 ? 4 : 2, 0, 6) };
-                p.Inlines.Add(new Run { Text = h.Groups[2].Value, FontWeight = FontWeights.Medium, FontSize = size });
+                var s = new Span { FontWeight = FontWeights.Medium, FontSize = size };
+                AddInlines(s.Inlines, h.Groups[2].Value);
+                p.Inlines.Add(s);
                 Prose().Blocks.Add(p);
                 continue;
             }

@@ -165,6 +165,7 @@ public sealed class ModelManager
             long copied = 0;
             var sw = System.Diagnostics.Stopwatch.StartNew();
             var buffer = new byte[1024 * 1024];
+            bool created = false;
 
             try
             {
@@ -172,6 +173,7 @@ public sealed class ModelManager
                     FileShare.Read, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
                 using var dst = new FileStream(destPath, FileMode.CreateNew, FileAccess.Write,
                     FileShare.None, 1024 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
+                created = true;
                 int read;
                 while ((read = await src.ReadAsync(buffer.AsMemory(0, buffer.Length), ct)) > 0)
                 {
@@ -186,8 +188,8 @@ public sealed class ModelManager
             catch
             {
                 // Also runs on cancellation, so the partial file is removed before the exception
-                // propagates.
-                TryDelete(destPath); // never leave a partial/corrupt copy in the library
+                // propagates. A file this call did not create is left alone.
+                if (created) TryDelete(destPath); // never leave a partial/corrupt copy in the library
                 throw;
             }
 

@@ -49,11 +49,12 @@ public sealed class RigBridgeService : IAsyncDisposable
         Exception? portFailure = null;
         foreach (var port in CandidatePorts)
         {
+            WebApplication? app = null;
             try
             {
                 // A fresh host is built per attempt because a WebApplication that failed to start
                 // is not reused.
-                var app = BuildApp(port);
+                app = BuildApp(port);
                 await app.StartAsync().ConfigureAwait(false);
                 _app = app;
                 Port = port;
@@ -62,7 +63,9 @@ public sealed class RigBridgeService : IAsyncDisposable
             }
             catch (Exception ex)
             {
-                // This port is busy (or bind otherwise failed) — try the next candidate.
+                // This port is busy (or bind otherwise failed) — release the failed host and try
+                // the next candidate.
+                if (app is not null) await app.DisposeAsync().ConfigureAwait(false);
                 portFailure = ex;
             }
         }

@@ -61,6 +61,17 @@ public class ChatEngineTests
     }
 
     [Fact]
+    public void StreamedTextRaisesTheVisibilitiesThatReadIt()
+    {
+        var reply = new MessageRecord { Role = "assistant", IsStreaming = true };
+        var raised = new List<string?>();
+        reply.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        reply.Content += "Hi";
+        Assert.Equal(Microsoft.UI.Xaml.Visibility.Visible, reply.ContentVisibility);
+        Assert.Contains(nameof(MessageRecord.ContentVisibility), raised);
+    }
+
+    [Fact]
     public async Task CancellationEndsTheStreamQuietly()
     {
         using var engine = new ChatEngine();

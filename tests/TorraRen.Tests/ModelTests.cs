@@ -201,7 +201,7 @@ public class EstimatorTests
         var llama = Llama8B(131072);
         Assert.Equal(4096, HardwareEstimator.EstimateKvCacheMb(llama, 32768));
         Assert.Equal(2176, HardwareEstimator.EstimateKvCacheMb(llama, 32768, KvDtype.Q8_0));
-        Assert.Equal(1024, HardwareEstimator.EstimateKvCacheMb(llama, 32768, KvDtype.Q4_0));
+        Assert.Equal(1152, HardwareEstimator.EstimateKvCacheMb(llama, 32768, KvDtype.Q4_0));
         Assert.Equal(4000 + 4096 + 400 + 780, HardwareEstimator.EstimateModelRamMb(llama, 32768));
 
         // No KV heads or rope size: all heads, embd / heads each (Llama 2 7B).
