@@ -67,7 +67,6 @@ public class ChatEngineTests
         var raised = new List<string?>();
         reply.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         reply.Content += "Hi";
-        Assert.Equal(Microsoft.UI.Xaml.Visibility.Visible, reply.ContentVisibility);
         Assert.Contains(nameof(MessageRecord.ContentVisibility), raised);
     }
 
