@@ -9,7 +9,7 @@ namespace TorraRen.Services;
 public sealed record LaunchRequest(Uri? Uri, string? ModelFile);
 public static class LaunchArguments
 {
-	private static readonly string[] Schemes = new string[2] { "abliteration", "infrahuman" };
+	private static readonly string[] Schemes = { "abliteration", "infrahuman" };
 
 	/// <summary>
 	/// Returns the first argument that is either a link in a known scheme or a fully qualified
@@ -19,17 +19,17 @@ public static class LaunchArguments
 	{
 		try
 		{
-			foreach (string current in Split(arguments ?? ""))
+			foreach (string arg in Split(arguments ?? ""))
 			{
-				if (Uri.TryCreate(current, UriKind.Absolute, out var result) && Array.Exists(Schemes, (string s) => string.Equals(s, result.Scheme, StringComparison.OrdinalIgnoreCase)))
+				if (Uri.TryCreate(arg, UriKind.Absolute, out var uri) && Array.Exists(Schemes, s => string.Equals(s, uri.Scheme, StringComparison.OrdinalIgnoreCase)))
 				{
-					return new LaunchRequest(result, null);
+					return new LaunchRequest(uri, null);
 				}
-				// Relative paths are rejected so the result never depends on the current
+				// Relative paths are rejected so the result never depends on the arg
 				// directory.
-				if (current.EndsWith(".gguf", StringComparison.OrdinalIgnoreCase) && Path.IsPathFullyQualified(current))
+				if (arg.EndsWith(".gguf", StringComparison.OrdinalIgnoreCase) && Path.IsPathFullyQualified(arg))
 				{
-					return new LaunchRequest(null, Path.GetFullPath(current));
+					return new LaunchRequest(null, Path.GetFullPath(arg));
 				}
 			}
 		}
@@ -41,39 +41,38 @@ public static class LaunchArguments
 
 	public static List<string> Split(string commandLine)
 	{
-		List<string> list = new List<string>();
-		StringBuilder stringBuilder = new StringBuilder();
-		bool flag = false;
-		bool flag2 = false;
-		string text = commandLine;
-		for (int i = 0; i < text.Length; i++)
+		List<string> args = new List<string>();
+		StringBuilder token = new StringBuilder();
+		bool inQuotes = false;
+		bool inToken = false;
+		for (int i = 0; i < commandLine.Length; i++)
 		{
-			char c = text[i];
+			char c = commandLine[i];
 			if (c == '"')
 			{
-				flag = !flag;
+				inQuotes = !inQuotes;
 				// A quote marks the token as started, so "" yields an empty argument.
-				flag2 = true;
+				inToken = true;
 			}
-			else if (char.IsWhiteSpace(c) && !flag)
+			else if (char.IsWhiteSpace(c) && !inQuotes)
 			{
-				if (flag2)
+				if (inToken)
 				{
-					list.Add(stringBuilder.ToString());
-					stringBuilder.Clear();
-					flag2 = false;
+					args.Add(token.ToString());
+					token.Clear();
+					inToken = false;
 				}
 			}
 			else
 			{
-				stringBuilder.Append(c);
-				flag2 = true;
+				token.Append(c);
+				inToken = true;
 			}
 		}
-		if (flag2)
+		if (inToken)
 		{
-			list.Add(stringBuilder.ToString());
+			args.Add(token.ToString());
 		}
-		return list;
+		return args;
 	}
 }
