@@ -53,7 +53,7 @@ namespace TorraRen.Controls
                 var sb = new StringBuilder();
                 sb.AppendLine($"status: {App.Bridge?.StatusText ?? "Bridge stopped"}");
                 sb.AppendLine($"app version: {HardwareInspector.AppVersion}");
-                sb.AppendLine($"schema: {1}");
+                sb.AppendLine($"schema: {HardwareInspector.Schema}");
                 sb.AppendLine();
                 var rig = HardwareInspector.Rig;
                 // A null rig still yields a readable line instead of serialising to null.

@@ -40,7 +40,7 @@ public static class HardwareInspector
 	/// <summary>
 	/// Lazily built when read before Start; Start replaces it with an equivalent instance.
 	/// </summary>
-	public static HealthInfo Health => _health ?? (_health = new HealthInfo(true, "abliteration", AppVersion, 1));
+	public static HealthInfo Health => _health ?? (_health = new HealthInfo(true, AppId, AppVersion, Schema));
 
 	public static RigPayload? Rig => _payload;
 
@@ -54,7 +54,7 @@ public static class HardwareInspector
 			{
 				return;
 			}
-			_health = new HealthInfo(true, "abliteration", AppVersion, 1);
+			_health = new HealthInfo(true, AppId, AppVersion, Schema);
 			// Runs once synchronously so Rig is populated before the first timer tick, which comes
 			// only after RefreshInterval.
 			Refresh();
@@ -84,11 +84,11 @@ public static class HardwareInspector
 			{
 				_baseline = rigInfo;
 			}
-			string text = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
-			LastMeasuredAt = text;
+			string measuredAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+			LastMeasuredAt = measuredAt;
 			// Any exception leaves the previous payload and LastMeasuredAt untouched, so Rig may
 			// be null or stale.
-			_payload = new RigPayload(1, AppVersion, BuildOs(), BuildCpu(rigInfo), new RigRam(RigFormat.ToWholeGb(rigInfo.RamTotalMb), RigFormat.ToWholeGb(rigInfo.RamFreeMb)), BuildGpu(rigInfo), text);
+			_payload = new RigPayload(Schema, AppVersion, BuildOs(), BuildCpu(rigInfo), new RigRam(RigFormat.ToWholeGb(rigInfo.RamTotalMb), RigFormat.ToWholeGb(rigInfo.RamFreeMb)), BuildGpu(rigInfo), measuredAt);
 		}
 		catch (Exception)
 		{
@@ -97,12 +97,12 @@ public static class HardwareInspector
 
 	private static RigCpu BuildCpu(RigInfo rig)
 	{
-		string? model = (string.IsNullOrWhiteSpace(rig.CpuShortName) ? null : rig.CpuShortName);
-		string? vendorFromCpuName = VendorFromCpuName(rig.CpuName);
+		string? model = string.IsNullOrWhiteSpace(rig.CpuShortName) ? null : rig.CpuShortName;
+		string? vendor = VendorFromCpuName(rig.CpuName);
 		// Non-positive counts are reported as unknown (null) rather than zero.
-		int? cores = ((rig.CpuCores > 0) ? new int?(rig.CpuCores) : null);
-		int? threads = ((rig.CpuThreads > 0) ? new int?(rig.CpuThreads) : null);
-		return new RigCpu(model, vendorFromCpuName, cores, threads);
+		int? cores = rig.CpuCores > 0 ? rig.CpuCores : null;
+		int? threads = rig.CpuThreads > 0 ? rig.CpuThreads : null;
+		return new RigCpu(model, vendor, cores, threads);
 	}
 
 	private static string? VendorFromCpuName(string cpuName)
@@ -111,12 +111,12 @@ public static class HardwareInspector
 		{
 			return null;
 		}
-		string text = cpuName.ToUpperInvariant();
-		if (text.Contains("INTEL"))
+		string upper = cpuName.ToUpperInvariant();
+		if (upper.Contains("INTEL"))
 		{
 			return "GenuineIntel";
 		}
-		if (text.Contains("AMD") || text.Contains("RYZEN"))
+		if (upper.Contains("AMD") || upper.Contains("RYZEN"))
 		{
 			return "AuthenticAMD";
 		}
@@ -125,34 +125,33 @@ public static class HardwareInspector
 
 	private static RigGpu BuildGpu(RigInfo rig)
 	{
-		RigGpu rigGpu = new RigGpu(null, null, 0, 0);
+		RigGpu noGpu = new RigGpu(null, null, 0, 0);
 		// Integrated graphics and cards under 2048 MB of VRAM yield an empty GPU entry with zero
 		// memory.
 		if (rig.GpuName == null || rig.IsIntegratedGpu)
 		{
-			return rigGpu;
+			return noGpu;
 		}
 		if (rig.GpuVramMb < 2048)
 		{
-			return rigGpu;
+			return noGpu;
 		}
-		int wholeGb = RigFormat.ToWholeGb(rig.GpuVramMb);
-		return new RigGpu(rig.GpuName, VendorFromGpuName(rig.GpuName), wholeGb, null);
+		return new RigGpu(rig.GpuName, VendorFromGpuName(rig.GpuName), RigFormat.ToWholeGb(rig.GpuVramMb), null);
 	}
 
 	private static string? VendorFromGpuName(string name)
 	{
-		string text = name.ToUpperInvariant();
+		string upper = name.ToUpperInvariant();
 		// NVIDIA is tested first, so a name containing both "RTX" and "AMD" maps to NVIDIA.
-		if (text.Contains("NVIDIA") || text.Contains("GEFORCE") || text.Contains("RTX") || text.Contains("GTX") || text.Contains("QUADRO") || text.Contains("TESLA"))
+		if (upper.Contains("NVIDIA") || upper.Contains("GEFORCE") || upper.Contains("RTX") || upper.Contains("GTX") || upper.Contains("QUADRO") || upper.Contains("TESLA"))
 		{
 			return "NVIDIA";
 		}
-		if (text.Contains("AMD") || text.Contains("RADEON"))
+		if (upper.Contains("AMD") || upper.Contains("RADEON"))
 		{
 			return "AMD";
 		}
-		if (text.Contains("INTEL") || text.Contains("ARC"))
+		if (upper.Contains("INTEL") || upper.Contains("ARC"))
 		{
 			return "Intel";
 		}
@@ -171,12 +170,12 @@ public static class HardwareInspector
 			int build = Environment.OSVersion.Version.Build;
 			// Build 22000 and up is Windows 11; builds below 19041 fall back to the raw build
 			// number, e.g. 18363 gives "10 18363".
-			string value = ((build >= 22000) ? ((build >= 26100) ? "24H2" : ((build >= 22631) ? "23H2" : ((build >= 22621) ? "22H2" : "21H2"))) : ((build >= 19042) ? ((build >= 19045) ? "22H2" : ((build >= 19044) ? "21H2" : ((build >= 19043) ? "21H1" : "20H2"))) : ((build < 19041) ? build.ToString() : "2004")));
+			string release = ((build >= 22000) ? ((build >= 26100) ? "24H2" : ((build >= 22631) ? "23H2" : ((build >= 22621) ? "22H2" : "21H2"))) : ((build >= 19042) ? ((build >= 19045) ? "22H2" : ((build >= 19044) ? "21H2" : ((build >= 19043) ? "21H1" : "20H2"))) : ((build < 19041) ? build.ToString() : "2004")));
 			if (build >= 22000)
 			{
-				return "11 " + value;
+				return "11 " + release;
 			}
-			return "10 " + value;
+			return "10 " + release;
 		}
 		catch
 		{
@@ -200,7 +199,7 @@ public static class HardwareInspector
 		try
 		{
 			Version? version = Assembly.GetExecutingAssembly().GetName().Version;
-			if (!(version == null))
+			if (version != null)
 			{
 				return $"{version.Major}.{version.Minor}.{version.Build}";
 			}
