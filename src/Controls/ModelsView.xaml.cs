@@ -324,10 +324,6 @@ public sealed partial class ModelsView : UserControl
     {
         try
         {
-            // Both constants feed only the header-less fallback. For example, a 4096 MB file needs
-            // 4096 + 819 + 400 + 780 = 6095 MB.
-            const int overheadMb = 400, cacheMb = 780;
-
             // Full estimate when the header parses; file-size-only fallback otherwise (e.g. a
             // headerless or partially corrupt gguf).
             var info = GgufMetadata.ReadHeader(sourcePath);
@@ -339,9 +335,10 @@ public sealed partial class ModelsView : UserControl
             }
             else
             {
-                // Integer division truncates to whole megabytes.
+                // Integer division truncates to whole megabytes. For example, a 4096 MB file needs
+                // 4096 + 819 + 400 + 780 = 6095 MB.
                 long fileMb = new FileInfo(sourcePath).Length / 1048576;
-                needed = fileMb + (long)(fileMb * 0.2) + overheadMb + cacheMb;
+                needed = fileMb + (long)(fileMb * 0.2) + HardwareEstimator.ComputeBufferMb + HardwareEstimator.BaselineOverheadMb;
             }
 
             long freeRam = (long)SystemInfo.FreeRamMb();

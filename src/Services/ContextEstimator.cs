@@ -48,15 +48,14 @@ public static class ContextEstimator
         // reports 0 bytes per token.
         if (kvBytes <= 0) return new ContextEstimate(MinCtx, info.NCtxTrain, freeMb, 0);
 
-        // Overhead taken off free RAM before any KV budget is left: the model file itself plus two
-        // fixed reserves in MB.
-        long baseOh = info.FileSizeMb + 400 + 780;
+        // Overhead taken off free RAM before any KV budget is left: the model file itself plus the
+        // estimator's two fixed reserves in MB.
+        long baseOh = info.FileSizeMb + HardwareEstimator.ComputeBufferMb + HardwareEstimator.BaselineOverheadMb;
         long kvFreeBudget = ((long)freeMb - baseOh) * 1024L * 1024L;
         long maxTokens = kvFreeBudget > 0 ? kvFreeBudget / kvBytes : 0;
         // Trained window, free-RAM token count and MaxCtxCap are each a ceiling and the smallest
-        // wins. If the budget comes out at zero or below, 4096 stands in, so the clamp then lifts
-        // it to MinCtx.
-        long actual = Math.Min(Math.Min(info.NCtxTrain > 0 ? info.NCtxTrain : MaxCtxCap, maxTokens <= 0 ? 4096 : maxTokens), MaxCtxCap);
+        // wins. If the budget comes out at zero or below, MinCtx stands in.
+        long actual = Math.Min(Math.Min(info.NCtxTrain > 0 ? info.NCtxTrain : MaxCtxCap, maxTokens <= 0 ? MinCtx : maxTokens), MaxCtxCap);
         return new ContextEstimate(RoundDownPow2((int)Math.Clamp(actual, MinCtx, MaxCtxCap)), info.NCtxTrain, freeMb, kvBytes);
     }
 

@@ -12,9 +12,9 @@ namespace TorraRen.Services
     {
         // llama.cpp buffers needed on top of weights + KV: input logits, SWA window, graph.
         // Verified +15..+24% above (filesize + KV) on measured models → 400 MB.
-        private const long ComputeBufferMb  = 400;
+        public const long ComputeBufferMb  = 400;
         // Fixed allocations with no model/ctx dependency (DWM surface, renderer device, audit).
-        private const long BaselineOverheadMb = 780;
+        public const long BaselineOverheadMb = 780;
 
         /// <summary>
         /// Unknown dtypes are sized as F16.

@@ -49,7 +49,7 @@ public sealed partial class EditModelForm : UserControl
         int auto = (_info != null ? ContextEstimator.FromInfo(_info, (ulong)_freeMb).ActualCtx : 8192);
 
         // Power-of-2 steps from 2048 up to train
-        for (int s = 2048; s <= Math.Min(train, 131072); s *= 2) _steps.Add(s);
+        for (int s = 2048; s <= Math.Min(train, ContextEstimator.MaxCtxCap); s *= 2) _steps.Add(s);
         // A model trained below 2048 gets no loop steps, so one step is kept for the slider to
         // index.
         if (_steps.Count == 0) _steps.Add(2048);
@@ -99,9 +99,9 @@ public sealed partial class EditModelForm : UserControl
         long kv = Kv(_info, ctx);
         RamText.Text = FormattableString.Invariant($"{ctx} / {_steps[^1]}  —  uses ~{kv} MB extra RAM");
 
-        // Adds 1180 MB fixed on top of the file and KV cache. File 4000 MB with KV 1024 MB needs
-        // 6204 MB, shown as ~6.1 GB.
-        long need = (_info?.FileSizeMb ?? 0) + kv + 400 + 780;
+        // Adds the estimator's 1180 MB of fixed reserves on top of the file and KV cache. File
+        // 4000 MB with KV 1024 MB needs 6204 MB, shown as ~6.1 GB.
+        long need = (_info?.FileSizeMb ?? 0) + kv + HardwareEstimator.ComputeBufferMb + HardwareEstimator.BaselineOverheadMb;
         if (need > _freeMb)
         {
             WarnText.Text = FormattableString.Invariant($"Not enough free RAM (need ~{need / 1024.0:0.0} GB, have {_freeMb / 1024.0:0.0} GB) — may fail to load");
