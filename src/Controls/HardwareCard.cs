@@ -27,7 +27,7 @@ public static class HardwareCard
         {
             // When there are exactly four lines, the last one is set apart by extra top margin.
             var lastOfFour = lines.Count == 4 && i == 3;
-            var run = new RichTextBlock
+            var block = new RichTextBlock
             {
                 FontFamily = mono,
                 FontSize = compact ? 13 : 16,
@@ -43,9 +43,9 @@ public static class HardwareCard
                 if (r.BrushKey != null) inline.Foreground = Resolve(r.BrushKey, themeSource);
                 paragraph.Inlines.Add(inline);
             }
-            if (lastOfFour) run.Margin = new Thickness(0, compact ? 12 : 15, 0, 0);
-            run.Blocks.Add(paragraph);
-            panel.Children.Add(run);
+            if (lastOfFour) block.Margin = new Thickness(0, compact ? 12 : 15, 0, 0);
+            block.Blocks.Add(paragraph);
+            panel.Children.Add(block);
         }
         return panel;
     }

@@ -78,7 +78,7 @@ public sealed class ModelInfo : ObservableObject
     /// <summary>
     /// Takes the first UTF-16 unit after trimming, so a leading emoji shows half a surrogate pair.
     /// </summary>
-    [JsonIgnore] public string Initial => string.IsNullOrWhiteSpace(DisplayName) ? "?" : DisplayName!.Trim()[..1].ToUpperInvariant();
+    [JsonIgnore] public string Initial => string.IsNullOrWhiteSpace(DisplayName) ? "?" : DisplayName.Trim()[..1].ToUpperInvariant();
     [JsonIgnore] public string Subtitle => $"{SizeDisplay}  ·  GGUF";
 
     [JsonIgnore] public string Architecture { get; set; } = "";
@@ -126,8 +126,8 @@ public sealed class ModelInfo : ObservableObject
             var words = HardwareEstimator.TokensToWords(usable, LanguageProfile.English);
             // 0.75 words per token and 500 words per page: 8192 tokens gives 6144 words, about 12
             // pages.
-            var pages = (int)Math.Round(usable * 0.75 / 500.0);
-            var page = (int)Math.Round(trained * 0.75 / 500.0);
+            var usablePages = (int)Math.Round(usable * 0.75 / 500.0);
+            var trainedPages = (int)Math.Round(trained * 0.75 / 500.0);
             var canUnlock = trained > usable;
 
             var sb = new StringBuilder();
@@ -136,14 +136,14 @@ public sealed class ModelInfo : ObservableObject
             sb.AppendLine(FormattableString.Invariant($"Model's full capacity: {(trained > 0 ? trained : usable):N0} tokens") +
                           (canUnlock ? " (needs more RAM to unlock)" : ""));
             sb.AppendLine();
-            sb.AppendLine(FormattableString.Invariant($"≈ {pages:N0} pages  ·  ≈ {words:N0} English words"));
+            sb.AppendLine(FormattableString.Invariant($"≈ {usablePages:N0} pages  ·  ≈ {words:N0} English words"));
             sb.Append("Fits 5-15 Q&A exchanges before older messages get forgotten");
 
             if (trained > 0)
             {
                 sb.AppendLine();
                 sb.AppendLine();
-                sb.Append(FormattableString.Invariant($"Full model capacity: {trained:N0} tokens (~{page:N0} pages of text at once)"));
+                sb.Append(FormattableString.Invariant($"Full model capacity: {trained:N0} tokens (~{trainedPages:N0} pages of text at once)"));
                 if (canUnlock)
                     sb.Append(FormattableString.Invariant($"\nCurrently limited by RAM: you have {_context.FreeRamGb:0.0} GB free — close apps to reach higher"));
             }
@@ -152,8 +152,8 @@ public sealed class ModelInfo : ObservableObject
             {
                 sb.AppendLine();
                 sb.AppendLine();
-                var spdSpeed = TokPerSec > 60 ? "~60+ tok/s" : FormattableString.Invariant($"~{TokPerSec} tok/s");
-                sb.Append("Expected speed: " + spdSpeed + (TokPerSecHw.Length > 0 ? " on your " + TokPerSecHw : ""));
+                var speed = TokPerSec > 60 ? "~60+ tok/s" : FormattableString.Invariant($"~{TokPerSec} tok/s");
+                sb.Append("Expected speed: " + speed + (TokPerSecHw.Length > 0 ? " on your " + TokPerSecHw : ""));
                 // Speed is clamped to 60 before converting, so 120 tok/s shows "~45+" words per
                 // second.
                 var wps = (int)Math.Round(Math.Min(TokPerSec, 60) * 0.75);
