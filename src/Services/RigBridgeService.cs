@@ -109,19 +109,15 @@ public sealed class RigBridgeService : IAsyncDisposable
             await next().ConfigureAwait(false);
         });
 
-        app.MapGet("/health", () => Results.Json(
-            HardwareInspector.Health,
-            options: null,
-            contentType: null,
-            statusCode: null));
+        app.MapGet("/health", () => Results.Json(HardwareInspector.Health));
 
         app.MapGet("/rig", () =>
         {
             var payload = HardwareInspector.Rig;
             return payload is not null
-                ? Results.Json(payload, options: null, contentType: null, statusCode: null)
+                ? Results.Json(payload)
                 : Results.Json(new RigError("hardware could not be read on this machine"),
-                    options: null, contentType: null, statusCode: StatusCodes.Status500InternalServerError);
+                    statusCode: StatusCodes.Status500InternalServerError);
         });
 
         return app;
