@@ -41,8 +41,7 @@ public sealed partial class AblActionSheet : UserControl
                     Style = (Style)Application.Current.Resources[item.Destructive ? "AblMenuRowDestructiveText" : "AblMenuRowText"]
                 }
             };
-            string id = item.Id;
-            button.Click += (_, _) => sheet._result.TrySetResult(id);
+            button.Click += (_, _) => sheet._result.TrySetResult(item.Id);
             sheet.Rows.Children.Add(button);
         }
         // The sheet needs focus for Root_KeyDown to see Escape. The XAML sets IsTabStop so the
